@@ -17,7 +17,7 @@ namespace RekoObjets
     public partial class MainWindow : Window
     {
         private RegionEndpoint AWSreg = RegionEndpoint.EUWest1;//indiquer la region EW de vos services AWS
-        private BasicAWSCredentials AWSCred = new BasicAWSCredentials("yyyyyyyyyyyyyyyy", "xxxxxxxxxxxxxxxxxxxxxxxxxxxxx");//indiquez votre cle pblq et prvt
+        private BasicAWSCredentials AWSCred = new BasicAWSCredentials(System.Configuration.ConfigurationManager.AppSettings["AWSAccessKey"], System.Configuration.ConfigurationManager.AppSettings["AWSSecretKey"]);//indiquez votre cle pblq et prvt dans App.config
 
         private BitmapSource imageSource;
         private Stream stream = null;
