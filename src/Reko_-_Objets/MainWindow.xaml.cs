@@ -63,8 +63,7 @@ namespace RekoObjets
                 TransformedBitmap transformedBitmap = new TransformedBitmap();
                 transformedBitmap.BeginInit();
                 transformedBitmap.Source = imageSource;
-                RotateTransform transform = new RotateTransform(orientationjpg);
-                transformedBitmap.Transform = transform;
+                transformedBitmap.Transform = new RotateTransform(orientationjpg);
                 transformedBitmap.EndInit();
 
                 return transformedBitmap; // on renvoie l'image avec transformation
