@@ -179,8 +179,7 @@ namespace RekoObjets
                                 strResultat += p.Name + ", ";
                             }
 
-                            char[] MyChar = { ',', ' ' };
-                            strResultat = strResultat.TrimEnd(MyChar);
+                            strResultat = strResultat.TrimEnd(',', ' ');
 
                         }
 
